@@ -111,7 +111,7 @@ internal static class ScanReader {
     /// A missing or overflowing number reads as 0.
     /// </summary>
     internal static long Number(string table, string key) => long.TryParse(Regex.Match(table, "\\[\"" + Regex.Escape(key) + "\"\\]\\s*=\\s*(\\d+)", RegexOptions.None, TimeSpan.FromSeconds(2)).Groups[1].Value, out var result) ? result : 0;
-    internal static IEnumerable<(Transfer, string?)> Parse(string text) {
+    internal static IEnumerable<(Transfer Transfer, string? Body)> Parse(string text) {
         foreach (Match M in Tables.Matches(text)) {
             var table = M.Value;
             var market = Field(table, "market"); var ts = Number(table, "timestamp");

@@ -214,8 +214,8 @@ internal static class MacTests
         {
             // Two entries under the bundle folder are enough for a valid extraction with progress
             // output.
-            using (var writer = new StreamWriter(archive.CreateEntry("MeltaToAssistant.app/Contents/Info.plist").Open())) { writer.Write("test"); }
-            using (var writer = new StreamWriter(archive.CreateEntry("MeltaToAssistant.app/Contents/MacOS/TorviTia").Open())) { writer.Write("test"); }
+            using (var writer = new StreamWriter(archive.CreateEntry("ValsaVio.app/Contents/Info.plist").Open())) { writer.Write("test"); }
+            using (var writer = new StreamWriter(archive.CreateEntry("ValsaVio.app/Contents/MacOS/TorviTia").Open())) { writer.Write("test"); }
         }
         progress.Clear();
         SoftwareUpdate.Extract(zip, Path.Combine(LocalStore.Root, "valid"), progress.Add);
@@ -235,4 +235,161 @@ internal static class MacTests
         Check(!MacRuntime.Valid(runtime, runtimeManifest, _ => { }), "missing runtime triggers repair instead of launch");
         Console.WriteLine("All Mac portable checks passed; macOS GUI, Gatekeeper and updater require real Mac testing.");
     }
+}
+
+/// <summary>
+/// A site for the self-test groups: each request is answered by the given function and noted as "path?query bearer".
+/// </summary>
+internal sealed class FakeSite(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    internal readonly List<string> Requests = [];
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        Requests.Add(request.RequestUri!.PathAndQuery + " " + request.Headers.Authorization?.Parameter);
+        return Task.FromResult(answer(request));
+    }
+    internal int Count(string path) => Requests.Count(r => r.Contains(path));
+    internal static HttpResponseMessage Json(string body, int status = 200) => new((System.Net.HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+
+    /// <summary>
+    /// Enrols with the token "device", answers scans with the given status, and reference prices with one item of the
+    /// asked market at the given points.
+    /// </summary>
+    internal static HttpResponseMessage Answer(HttpRequestMessage request, int scans = 200, string prices = "")
+    {
+        var path = request.RequestUri!.AbsolutePath;
+        return path.EndsWith("/enroll") ? Json("{\"token\":\"device\",\"device_id\":\"d\",\"expires_at\":4000000000}")
+            : path.EndsWith("/scans") ? Json(scans == 426 ? "{\"detail\":{\"code\":\"version_too_low\",\"minimum_addon_version\":\"9.0\"}}" : "{\"inserted\":true}", scans)
+            : path.EndsWith("/receipts") ? Json("{\"receipts\":[]}")
+            : path.EndsWith("/reference-prices") ? Json("{\"market\":\"\",\"items\":{\"7\":" + prices + "}}") : Json("{}", 404);
+    }
+
+    /// <summary>
+    /// Runs a group under its own LocalStore.Root, so the shared root's queue and settings stay as they were.
+    /// </summary>
+    internal static void Isolated(Action group)
+    {
+        var root = LocalStore.Root;
+        LocalStore.Root = Path.Combine(root, "group-" + Guid.NewGuid().ToString("N"));
+        try { group(); } finally { LocalStore.Root = root; }
+    }
+
+    /// <summary>
+    /// A game folder whose SavedVariables hold the given scans, with the MELTATO plug-in folder when plugin is set.
+    /// </summary>
+    internal static string Game(string name, bool plugin, params (string market, long timestamp)[] scans)
+    {
+        var folder = Path.Combine(LocalStore.Root, name);
+        Directory.CreateDirectory(Path.Combine(folder, "WTF", "Account", "A", "SavedVariables"));
+        if (plugin) { Directory.CreateDirectory(Path.Combine(folder, "Interface", "AddOns", "MELTATO")); }
+        File.WriteAllText(Path.Combine(folder, "WTF", "Account", "A", "SavedVariables", "MELTATO.lua"), "MELTATODB = { [\"scans\"] = { " + string.Concat(scans.Select(s => $"{{ [\"market\"] = \"{s.market}\", [\"timestamp\"] = {s.timestamp}, [\"data\"] = \"7,1,100\" }}, ")) + "} }");
+        return folder;
+    }
+}
+
+internal static class PluginUpdateTests
+{
+    internal static void Run(Action<bool, string> check)
+    {
+        var code = Encoding.UTF8.GetBytes("-- MELTATO\n");
+        var (version, hash) = ("1.0.0", Convert.ToHexString(SHA256.HashData(code)).ToLowerInvariant());
+        var site = new FakeSite(request => request.RequestUri!.AbsolutePath.EndsWith("/meltato-latest.json")
+            ? FakeSite.Json($"{{\"version\":\"{version}\",\"files\":[{{\"path\":\"MELTATO/MeltaToUI.lua\",\"size\":{code.Length},\"sha256\":\"{hash}\"}}]}}")
+            : new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(code) });
+        using var client = new HttpClient(site);
+        PluginUpdates.Refresh(true, client).GetAwaiter().GetResult();
+        check(PluginUpdates.Version == "1.0.0" && PluginUpdates.Files.Single() == "MELTATO/MeltaToUI.lua" && PluginUpdates.Bytes("MELTATO/MeltaToUI.lua").SequenceEqual(code), "plug-in downloaded and checked");
+        (version, hash) = ("1.0.1", new string('0', 64));
+        var refused = false;
+        try { PluginUpdates.Refresh(true, client).GetAwaiter().GetResult(); }
+        catch (IOException) { refused = true; }
+        check(refused && PluginUpdates.Version == "1.0.0", "plug-in with a wrong hash refused, earlier version stays current");
+    }
+}
+
+internal static class OperationsTelemetryTests
+{
+    internal static void Run(Action<bool, string> check) => FakeSite.Isolated(() =>
+    {
+        var settings = new Preferences { Consent = true, GameFolders = [FakeSite.Game("game", false, ("M", 1000))] };
+        using (var engine = new SyncEngine(settings, new FakeSite(request => FakeSite.Answer(request)))) { engine.Tick().GetAwaiter().GetResult(); }
+        check(settings.Transfers.Single() is { Status: "上传成功", Detail: "同步用时 0 秒" or "同步用时 1 秒" }, "sync time counts from discovery, not from the scan");
+    });
+}
+
+internal static class SyncFailureTests
+{
+    internal static void Run(Action<bool, string> check) => FakeSite.Isolated(() =>
+    {
+        var status = 503;
+        var site = new FakeSite(request => FakeSite.Answer(request, status));
+        var settings = new Preferences { Consent = true, GameFolders = [FakeSite.Game("game", false, ("M", 1000))] };
+        var required = 0;
+        using var engine = new SyncEngine(settings, site);
+        engine.UpdateRequired += _ => required++;
+        engine.Tick().GetAwaiter().GetResult();
+        engine.Tick().GetAwaiter().GetResult();
+        var transfer = settings.Transfers.Single();
+        check(site.Count("/scans") == 1 && transfer.Failures == 1 && transfer.RetryAt > SyncEngine.Now && transfer.Pending && transfer.Detail.Contains("503"), "failed upload keeps its payload and backs off");
+        engine.Retry();
+        status = 426;
+        engine.Tick().GetAwaiter().GetResult();
+        engine.Tick(true).GetAwaiter().GetResult();
+        check(site.Count("/scans") == 2 && required == 1 && transfer.Pending && engine.State.Contains("版本过低"), "Retry sends at once; version too low raises the update once and holds uploads");
+        status = 200;
+        engine.CompleteRequiredUpdate();
+        engine.Tick().GetAwaiter().GetResult();
+        check(transfer.Status == "上传成功" && !File.Exists(transfer.PayloadFile), "uploads resume after the required update");
+    });
+}
+
+internal static class UploadPreflightTests
+{
+    internal static void Run(Action<bool, string> check) => FakeSite.Isolated(() =>
+    {
+        var site = new FakeSite(request => FakeSite.Answer(request));
+        var settings = new Preferences { Consent = true, GameFolders = [FakeSite.Game("game", false, ("M", 1000))], DeviceToken = LocalStore.Protect("old"), DeviceTokenExpiresAt = SyncEngine.Now - 1 };
+        Directory.CreateDirectory(LocalStore.Queue);
+        for (var i = 0; i < StorageBudget.PendingCount; i++)
+        {
+            var waiting = new Transfer { Id = "waiting" + i, Timestamp = 1 };
+            File.WriteAllText(waiting.PayloadFile, "x");
+            settings.Transfers.Add(waiting);
+        }
+        using var engine = new SyncEngine(settings, site);
+        engine.Tick().GetAwaiter().GetResult();
+        check(settings.Transfers.All(t => t.Id.StartsWith("waiting")) && engine.State.Contains("队列已满"), "scan past the storage budget waits in the game's file");
+        check(site.Requests.FindIndex(r => r.Contains("/enroll")) < site.Requests.FindIndex(r => r.Contains("/scans")) && site.Requests.Where(r => r.Contains("/scans")).All(r => r.EndsWith(" device")), "expired device token renewed before upload");
+        engine.Tick().GetAwaiter().GetResult();
+        check(settings.Transfers.Any(t => t.Market == "M" && t.Status == "上传成功"), "waiting scan queued once there is room");
+    });
+}
+
+internal static class ReferencePriceTests
+{
+    internal static void Run(Action<bool, string> check) => FakeSite.Isolated(() =>
+    {
+        var now = SyncEngine.Now;
+        var site = new FakeSite(request => FakeSite.Answer(request, prices: $"{{\"hourly\":[[{now - 3600},100]],\"daily\":[[{now - 86400},90]]}}"));
+        var with = FakeSite.Game("with", true, ("Realm|Horde", now));
+        var without = FakeSite.Game("without", false);
+        using (var engine = new SyncEngine(new Preferences { Consent = true, GameFolders = [with, without] }, site)) { engine.Tick().GetAwaiter().GetResult(); }
+        var history = File.ReadAllText(Path.Combine(with, "Interface", "AddOns", "MELTATO", "MeltaToHistory.lua"));
+        check(site.Count("reference-prices?market=Realm%7CHorde") == 1 && history.StartsWith("MeltaToHistoryDB = { [\"market\"] = \"Realm|Horde\"") && history.Contains($"[7] = {{ [\"hourly\"] = {{ {{ {now - 3600}, 100 }} }}, [\"daily\"] = {{ {{ {now - 86400}, 90 }} }}"), "reference prices written into the plug-in");
+        check(!Directory.Exists(Path.Combine(without, "Interface")), "no prices written where the plug-in is missing");
+    });
+}
+
+internal static class HistoryRetentionTests
+{
+    internal static void Run(Action<bool, string> check) => FakeSite.Isolated(() =>
+    {
+        var now = SyncEngine.Now;
+        var site = new FakeSite(request => FakeSite.Answer(request, prices: $"{{\"hourly\":[[{now - 49 * 3600},1],[{now - 47 * 3600},2]],\"daily\":[[{now - 31 * 86400},3],[{now - 29 * 86400},4]]}}"));
+        var game = FakeSite.Game("game", true, ("Old", now - 600), ("New", now));
+        using (var engine = new SyncEngine(new Preferences { Consent = true, GameFolders = [game] }, site)) { engine.Tick().GetAwaiter().GetResult(); }
+        var history = File.ReadAllText(Path.Combine(game, "Interface", "AddOns", "MELTATO", "MeltaToHistory.lua"));
+        check(history.Contains(", 2 }") && history.Contains(", 4 }") && !history.Contains(", 1 }") && !history.Contains(", 3 }"), "expired hourly and daily points dropped");
+        check(history.Contains("\"New\"") && !history.Contains("Old") && site.Count("reference-prices") == 1, "history holds only the current market");
+    });
 }
