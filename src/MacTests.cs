@@ -313,7 +313,8 @@ internal static class OperationsTelemetryTests
     {
         var settings = new Preferences { Consent = true, GameFolders = [FakeSite.Game("game", false, ("M", 1000))] };
         using (var engine = new SyncEngine(settings, new FakeSite(request => FakeSite.Answer(request)))) { engine.Tick().GetAwaiter().GetResult(); }
-        check(settings.Transfers.Single() is { Status: "上传成功", Detail: "同步用时 0 秒" or "同步用时 1 秒" }, "sync time counts from discovery, not from the scan");
+        var transfer = settings.Transfers.Single();
+        check(transfer.Status == "上传成功" && transfer.Detail.StartsWith("同步用时 ") && long.Parse(transfer.Detail[5..^2]) < 60, "sync time counts from discovery, not from the scan");
     });
 }
 

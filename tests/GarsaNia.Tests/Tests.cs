@@ -14,7 +14,7 @@ namespace GarsaNia.Tests;
 
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MacApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<MacApp>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     internal static string Root()
     {
@@ -41,6 +41,20 @@ public sealed class AssistantTests
         Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), text => text.Text == game + "  ·  插件：未安装");
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void PreviewDrawsTheWindowIntoAPicture()
+    {
+        Program.PreviewPath = Path.Combine(TestApp.Root(), "out.png");
+        try
+        {
+            var window = new MainWindow();
+            window.Show();
+            for (var waited = 0; window.IsVisible && waited < 100; waited++) { Thread.Sleep(50); Avalonia.Threading.Dispatcher.UIThread.RunJobs(); }
+            Assert.Equal(0x89504E47, System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(File.ReadAllBytes(Program.PreviewPath)));
+        }
+        finally { Program.PreviewPath = null; }
+    }
 }
 
 public sealed class AccountLoginTests
@@ -52,6 +66,7 @@ public sealed class AccountLoginTests
         "/api/assistant/login" => FakeSite.Json("{\"code\":\"c\",\"url\":\"https://www.garsania.com/assistant/login?code=c\"}"),
         "/api/assistant/login/poll" => FakeSite.Json("{\"token\":\"account\",\"email\":\"user@example.com\"}", polls[Math.Min(polls.Length - 1, polls[0]++)]),
         "/api/assistant/account" => Account(request) == "account" ? FakeSite.Json("{\"email\":\"user@example.com\"}") : FakeSite.Json("{}", 401),
+        "/api/assistant/website" => FakeSite.Json("{\"url\":\"https://www.garsania.com/?session=s\"}"),
         _ => FakeSite.Json("{}", Account(request) == "account" ? 204 : 401),
     });
 
@@ -69,8 +84,10 @@ public sealed class AccountLoginTests
         Assert.Equal(2, site.Count("/login/poll"));
         await login.Validate();
         Assert.Equal("user@example.com", LocalStore.Load().LocalAccountEmail);
+        Assert.Equal("https://www.garsania.com/?session=s", await login.OpenWebsite());
         await login.Logout();
         Assert.Equal(("", ""), (LocalStore.Load().LocalAccountToken, LocalStore.Load().LocalAccountEmail));
+        Assert.Equal("https://www.garsania.com/", await login.OpenWebsite());
     }
 
     [Fact]
