@@ -292,13 +292,10 @@ internal static class Games
     {
         if (PluginUpdates.Version.Length == 0) { throw new InvalidOperationException("插件尚未下载，请联网后重试"); }
         var changed = false;
-        foreach (var file in PluginUpdates.Files)
+        foreach (var file in PluginUpdates.Files.Where(file => !Installed(folder, file)))
         {
-            var target = InstallFiles.Child(Path.Combine(folder, "Interface", "AddOns"), file);
-            var bytes = PluginUpdates.Bytes(file);
-            if (File.Exists(target) && File.ReadAllBytes(target).AsSpan().SequenceEqual(bytes)) { continue; }
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.WriteAllBytes(target, bytes);
+            Directory.CreateDirectory(Path.GetDirectoryName(Target(folder, file))!);
+            File.WriteAllBytes(Target(folder, file), PluginUpdates.Bytes(file));
             changed = true;
         }
         var accounts = Path.Combine(folder, "WTF", "Account");
@@ -310,7 +307,9 @@ internal static class Games
         ReloadRequired = changed && ClientRunning();
     }
 
-    internal static bool PluginMatches(string folder) => PluginUpdates.Version.Length > 0 && PluginUpdates.Files.All(file => InstallFiles.Child(Path.Combine(folder, "Interface", "AddOns"), file) is var target && File.Exists(target) && File.ReadAllBytes(target).AsSpan().SequenceEqual(PluginUpdates.Bytes(file)));
+    internal static bool PluginMatches(string folder) => PluginUpdates.Version.Length > 0 && PluginUpdates.Files.All(file => Installed(folder, file));
+    private static string Target(string folder, string file) => InstallFiles.Child(Path.Combine(folder, "Interface", "AddOns"), file);
+    private static bool Installed(string folder, string file) => File.Exists(Target(folder, file)) && File.ReadAllBytes(Target(folder, file)).AsSpan().SequenceEqual(PluginUpdates.Bytes(file));
     internal static string PluginStatus(string folder) => !Directory.Exists(Path.Combine(folder, "Interface", "AddOns", "MELTATO")) ? "未安装" : PluginMatches(folder) ? PluginUpdates.Version : "可更新";
 }
 
