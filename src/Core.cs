@@ -402,15 +402,17 @@ internal sealed class SyncEngine(Preferences settings, HttpMessageHandler? handl
         Directory.CreateDirectory(LocalStore.Queue);
         foreach (var transfer in settings.Transfers.Where(t => t.DiscoveredAt == 0)) { transfer.DiscoveredAt = Now; }
         var full = false;
+        var known = settings.Transfers.Select(t => t.Id).ToHashSet();
         var files = settings.GameFolders.Select(folder => Path.Combine(folder, "WTF", "Account")).Where(Directory.Exists).SelectMany(Directory.GetDirectories).Select(account => Path.Combine(account, "SavedVariables", "MELTATO.lua")).Where(File.Exists);
         foreach (var (transfer, body) in files.SelectMany(file => ScanReader.Parse(File.ReadAllText(file))).ToArray())
         {
-            if (body is null || settings.Transfers.Any(t => t.Id == transfer.Id) || settings.CompletedReceipts.ContainsKey(transfer.Id)) { continue; }
+            if (body is null || known.Contains(transfer.Id) || settings.CompletedReceipts.ContainsKey(transfer.Id)) { continue; }
             var size = Encoding.UTF8.GetByteCount(body);
             if (size > 15 * 1024 * 1024 || !StorageBudget.CanAccept(settings, size)) { full = true; continue; }
             File.WriteAllText(transfer.PayloadFile, body);
             transfer.DiscoveredAt = Now;
             settings.Transfers.Add(transfer);
+            known.Add(transfer.Id);
         }
         return full;
     }
