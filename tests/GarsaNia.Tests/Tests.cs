@@ -101,6 +101,6 @@ public sealed class AccountLoginTests
         Assert.Empty(LocalStore.Load().LocalAccountToken);
         settings.LocalAccountToken = LocalStore.Protect("revoked");
         await login.Validate();
-        Assert.Empty(LocalStore.Load().LocalAccountToken);
+        Assert.Empty(settings.LocalAccountToken);
     }
 }
