@@ -308,7 +308,7 @@ internal static class Games
     }
 
     internal static bool PluginMatches(string folder) => PluginUpdates.Version.Length > 0 && PluginUpdates.Files.All(file => Installed(folder, file));
-    private static string Target(string folder, string file) => InstallFiles.Child(Path.Combine(folder, "Interface", "AddOns"), file);
+    private static string Target(string folder, string file) => Path.Combine(folder, "Interface", "AddOns", file);
     private static bool Installed(string folder, string file) => File.Exists(Target(folder, file)) && File.ReadAllBytes(Target(folder, file)).AsSpan().SequenceEqual(PluginUpdates.Bytes(file));
     internal static string PluginStatus(string folder) => !Directory.Exists(Path.Combine(folder, "Interface", "AddOns", "MELTATO")) ? "未安装" : PluginMatches(folder) ? PluginUpdates.Version : "可更新";
 }

@@ -138,6 +138,12 @@ internal static class MacTests
         Games.Install(catalogClient);
         Check(Games.PluginMatches(catalogClient) && Games.ReloadRequired, "running game permits code update with reload");
         Games.ClientRunning = () => false;
+        // The chosen game folder is reached through a symbolic link, which the install follows.
+        var linkTarget = Path.Combine(LocalStore.Root, "link-target", "_forever_");
+        Directory.CreateDirectory(Path.Combine(linkTarget, "WTF"));
+        var linkedClient = Path.Combine(Directory.CreateSymbolicLink(Path.Combine(LocalStore.Root, "linked"), Path.GetDirectoryName(linkTarget)!).FullName, "_forever_");
+        Games.Install(linkedClient);
+        Check(PluginUpdates.Files.All(file => File.Exists(Path.Combine(linkTarget, "Interface", "AddOns", file))) && Games.PluginStatus(linkedClient) == PluginUpdates.Version, "install into a game folder reached through a symbolic link");
         // Running state and the reload flag are reset so later steps start from an idle client.
         Games.ClearReloadAfterExit();
         // The input holds a second table alongside the scan, and its contents must not appear in
