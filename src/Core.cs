@@ -376,6 +376,7 @@ internal sealed class SyncEngine(Preferences settings, HttpMessageHandler? handl
     internal async Task Tick(bool force = false)
     {
         if (!settings.Consent) { return; }
+        var shown = Shown;
         Games.ClearReloadAfterExit();
         if (force || Now >= nextPluginCheck) { await CheckPlugin(); }
         var full = Discover();
@@ -391,8 +392,13 @@ internal sealed class SyncEngine(Preferences settings, HttpMessageHandler? handl
         var pending = settings.Transfers.Count(t => t.Pending);
         State = required is not null ? "版本过低 · 上传已暂停 · 本地扫描保留" : full ? "本地队列已满，新扫描暂留在游戏存档中，稍后再同步" : failed > 0 ? $"{failed} 个扫描上传失败，稍后自动重试" : pending > 0 ? $"{pending} 个扫描等待上传" : "同步正常，等待新的拍卖行扫描";
         LocalStore.Save(settings);
-        Changed?.Invoke();
+        if (Shown != shown) { Changed?.Invoke(); }
     }
+
+    /// <summary>
+    /// What the window shows of the engine: the state line and each transfer's status and detail.
+    /// </summary>
+    private string Shown => State + "\n" + string.Join("\n", settings.Transfers.Select(t => $"{t.Id} {t.Status} {t.Detail}"));
 
     /// <summary>
     /// Queues each new public scan of the saved game folders; true when one must wait in the game's file for room.

@@ -318,9 +318,11 @@ internal static class OperationsTelemetryTests
     internal static void Run(Action<bool, string> check) => FakeSite.Isolated(() =>
     {
         var settings = new Preferences { Consent = true, GameFolders = [FakeSite.Game("game", false, ("M", 1000))] };
-        using (var engine = new SyncEngine(settings, new FakeSite(request => FakeSite.Answer(request)))) { engine.Tick().GetAwaiter().GetResult(); }
+        var changed = 0;
+        using (var engine = new SyncEngine(settings, new FakeSite(request => FakeSite.Answer(request)))) { engine.Changed += () => changed++; engine.Tick().GetAwaiter().GetResult(); engine.Tick().GetAwaiter().GetResult(); }
         var transfer = settings.Transfers.Single();
         check(transfer.Status == "上传成功" && transfer.Detail.StartsWith("同步用时 ") && long.Parse(transfer.Detail[5..^2]) < 60, "sync time counts from discovery, not from the scan");
+        check(changed == 1, "a tick that changes nothing the window shows raises no Changed");
     });
 }
 
