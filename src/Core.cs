@@ -396,9 +396,9 @@ internal sealed class SyncEngine(Preferences settings, HttpMessageHandler? handl
     }
 
     /// <summary>
-    /// What the window shows of the engine: the state line and each transfer's status and detail.
+    /// What the window shows of the engine: the plug-in version, the state line and each transfer's status and detail.
     /// </summary>
-    private string Shown => State + "\n" + string.Join("\n", settings.Transfers.Select(t => $"{t.Id} {t.Status} {t.Detail}"));
+    private string Shown => PluginUpdates.Version + "\n" + State + "\n" + string.Join("\n", settings.Transfers.Select(t => $"{t.Id} {t.Status} {t.Detail}"));
 
     /// <summary>
     /// Queues each new public scan of the saved game folders; true when one must wait in the game's file for room.
