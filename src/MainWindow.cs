@@ -129,11 +129,12 @@ sealed class MainWindow : Window {
             status.Text = "请选择游戏目录，保持助手运行以自动同步行情";
         } catch (Exception ex) { status.Text = "无法读取配置，请保留数据并联系维护者：" + ex.Message; }
         // Created even when loading failed. In that case it uses the default Preferences and
-        // engine stays null, so Render and Tick do nothing.
+        // engine stays null, so Render and Tick do nothing, and sign-in and the saves below are
+        // skipped so that the unreadable settings are kept.
         account = new AccountLogin(settings);
         autoUpdate.IsChecked = settings.AutoUpdate;
-        autoUpdate.IsCheckedChanged += (_, _) => { settings.AutoUpdate = autoUpdate.IsChecked == true; LocalStore.Save(settings); };
-        folders.SelectionChanged += (_, _) => { if (folders.SelectedItem is string folder) { settings.PreferredGameFolder = folder; LocalStore.Save(settings); } Render(); };
+        autoUpdate.IsCheckedChanged += (_, _) => { settings.AutoUpdate = autoUpdate.IsChecked == true; if (engine is not null) LocalStore.Save(settings); };
+        folders.SelectionChanged += (_, _) => { if (folders.SelectedItem is string folder) { settings.PreferredGameFolder = folder; if (engine is not null) LocalStore.Save(settings); } Render(); };
         timer.Tick += async (_, _) => await Tick();
         Opened += async (_, _) => {
             Render();
@@ -174,7 +175,7 @@ sealed class MainWindow : Window {
             foreach (var folder in folders) if (!settings.GameFolders.Contains(folder)) settings.GameFolders.Add(folder);
             settings.GameFolders = Games.OrderFolders(settings.GameFolders);
             settings.PreferredGameFolder = folders[0];
-            LocalStore.Save(settings);
+            if (engine is not null) LocalStore.Save(settings);
             // Assigns a new array so the combo box gets a fresh source containing the added
             // folders.
             this.folders.ItemsSource = settings.GameFolders.ToArray();
@@ -275,7 +276,7 @@ sealed class MainWindow : Window {
         } catch (Exception ex) { dialog.SetFailure("更新未完成：" + ex.Message + "\n本地扫描已保留，可重试或退出。"); }
     }
     async System.Threading.Tasks.Task Login() {
-        if (loggingIn || account is null) return;
+        if (loggingIn || account is null || engine is null) return;
         loggingIn = true;
         login.IsEnabled = false;
         try {

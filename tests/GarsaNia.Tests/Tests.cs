@@ -43,6 +43,19 @@ public sealed class AssistantTests
     }
 
     [AvaloniaFact]
+    public void UnreadableSettingsAreNotOverwrittenByTheDefaults()
+    {
+        var settings = Path.Combine(TestApp.Root(), "settings.json");
+        File.WriteAllText(settings, "{broken");
+        var window = new MainWindow();
+        window.Show();
+        var autoUpdate = window.GetLogicalDescendants().OfType<CheckBox>().Single();
+        autoUpdate.IsChecked = autoUpdate.IsChecked != true;
+        Assert.Equal("{broken", File.ReadAllText(settings));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void PreviewDrawsTheWindowIntoAPicture()
     {
         Program.PreviewPath = Path.Combine(TestApp.Root(), "out.png");
