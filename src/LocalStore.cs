@@ -63,10 +63,10 @@ internal static class LocalStore {
             var item = ScanReader.Parse(File.ReadAllText(f)).FirstOrDefault();
             // Only the first table counts, and only if its computed id equals the file name; any
             // other file is left untracked.
-            if (item.Item1 is { Id: var foundId } && foundId == id) { p.Transfers.Add(item.Item1); seen.Add(id); }
+            if (item.Transfer is { Id: var foundId } && foundId == id) { p.Transfers.Add(item.Transfer); seen.Add(id); }
         }
         // The list is copied because the loop adds to GameFolders.
-        foreach (var folder in p.GameFolders.ToArray().Where(p => !Games.IsForeverFolder(p))) {
+        foreach (var folder in p.GameFolders.ToArray().Where(path => !Games.IsForeverFolder(path))) {
             var parent = Directory.GetParent(folder);
             if (parent == null) continue;
             var sibling = Path.Combine(parent.FullName, "_forever_");
@@ -112,8 +112,8 @@ internal static class ScanReader {
     /// </summary>
     internal static long Number(string table, string key) => long.TryParse(Regex.Match(table, "\\[\"" + Regex.Escape(key) + "\"\\]\\s*=\\s*(\\d+)", RegexOptions.None, TimeSpan.FromSeconds(2)).Groups[1].Value, out var result) ? result : 0;
     internal static IEnumerable<(Transfer Transfer, string? Body)> Parse(string text) {
-        foreach (Match M in Tables.Matches(text)) {
-            var table = M.Value;
+        foreach (Match match in Tables.Matches(text)) {
+            var table = match.Value;
             var market = Field(table, "market"); var ts = Number(table, "timestamp");
             // Tables without a market or with a zero timestamp are skipped.
             if (market.Length == 0 || ts == 0) continue;
