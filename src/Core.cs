@@ -436,7 +436,7 @@ internal sealed class SyncEngine(Preferences settings, HttpMessageHandler? handl
                 request.Headers.TryAddWithoutValidation("X-MeltaTo-Addon", PluginUpdates.Version);
                 return request;
             });
-            if ((int)response.StatusCode == 426 && ClientUpdateRequirement.Parse(await response.Content.ReadAsStringAsync()) is { } requirement)
+            if (response.StatusCode == System.Net.HttpStatusCode.UpgradeRequired && ClientUpdateRequirement.Parse(await response.Content.ReadAsStringAsync()) is { } requirement)
             {
                 required = requirement;
                 UpdateRequired?.Invoke(requirement);
