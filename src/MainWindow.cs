@@ -159,12 +159,11 @@ sealed class MainWindow : Window {
     }
     async System.Threading.Tasks.Task SelectFolder() {
         try {
-            var provider = StorageProvider;
             var folderOptions = new Avalonia.Platform.Storage.FolderPickerOpenOptions {
                 Title = "选择 World of Warcraft 或 _forever_ 无限正式服目录",
                 AllowMultiple = false
             };
-            var chosen = await provider.OpenFolderPickerAsync(folderOptions);
+            var chosen = await StorageProvider.OpenFolderPickerAsync(folderOptions);
             if (chosen.Count == 0) return;
             var path = chosen[0].TryGetLocalPath();
             if (path is null) return;
