@@ -12,7 +12,7 @@ namespace GarsaNia;
 /// </summary>
 sealed class MainWindow : Window {
     static TextBlock Text(string value, int size = 14) => new() { Text = value, FontSize = size, TextWrapping = TextWrapping.Wrap };
-    static Button Button(string title, System.Action action) {
+    static Button Button(string title, Action action) {
         Button button = new() { Content = title, Padding = new Thickness(16, 9) };
         button.Click += (_, _) => action();
         return button;
@@ -29,7 +29,7 @@ sealed class MainWindow : Window {
     /// Cancelled on close. This aborts a pending login and stops the required-update flow from
     /// restarting the timer or opening another dialog.
     /// </summary>
-    readonly System.Threading.CancellationTokenSource closing = new();
+    readonly CancellationTokenSource closing = new();
     AccountLogin account = null!;
     bool loggingIn;
     /// <summary>
@@ -141,7 +141,7 @@ sealed class MainWindow : Window {
             // Preview mode waits 500 ms for layout, saves a screenshot of the window and closes.
             // It never validates the account or starts syncing.
             if (Program.PreviewPath is not null) {
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
                 using var shot = new RenderTargetBitmap(new PixelSize((int)Width, (int)Height), new Vector(96, 96));
                 shot.Render(this);
                 shot.Save(Program.PreviewPath);
@@ -157,7 +157,7 @@ sealed class MainWindow : Window {
         // stays quiet.
         Closed += (_, _) => { timer.Stop(); closing.Cancel(); engine?.Dispose(); account?.Dispose(); };
     }
-    async System.Threading.Tasks.Task SelectFolder() {
+    async Task SelectFolder() {
         try {
             var folderOptions = new Avalonia.Platform.Storage.FolderPickerOpenOptions {
                 Title = "选择 World of Warcraft 或 _forever_ 无限正式服目录",
@@ -182,7 +182,7 @@ sealed class MainWindow : Window {
             Render();
         } catch (Exception ex) { status.Text = "选择目录失败：" + ex.Message; }
     }
-    async System.Threading.Tasks.Task Install() {
+    async Task Install() {
         if (working || folders.SelectedItem is not string folder) return;
         working = true;
         try {
@@ -197,7 +197,7 @@ sealed class MainWindow : Window {
             Render(false);
         } catch (Exception ex) { status.Text = ex.Message; } finally { working = false; }
     }
-    async System.Threading.Tasks.Task Tick() {
+    async Task Tick() {
         // Skips the tick instead of queueing it when another operation holds working.
         if (requiredUpdateOpen || working || engine is null) return;
         working = true;
@@ -223,7 +223,7 @@ sealed class MainWindow : Window {
         // requiredUpdateOpen.
         _ = ShowRequiredUpdateAsync(requirement);
     }
-    async System.Threading.Tasks.Task ShowRequiredUpdateAsync(ClientUpdateRequirement requirement) {
+    async Task ShowRequiredUpdateAsync(ClientUpdateRequirement requirement) {
         try {
             var dialog = new RequiredUpdateWindow(requirement);
             dialog.UpdateRequested += () => ApplyRequiredUpdateAsync(requirement, dialog);
@@ -237,7 +237,7 @@ sealed class MainWindow : Window {
             if (!closing.IsCancellationRequested) timer.Start();
         }
     }
-    async System.Threading.Tasks.Task ApplyRequiredUpdateAsync(ClientUpdateRequirement requirement, RequiredUpdateWindow dialog) {
+    async Task ApplyRequiredUpdateAsync(ClientUpdateRequirement requirement, RequiredUpdateWindow dialog) {
         dialog.SetProgress("正在检查并下载更新…");
         try {
             // The assistant requirement is handled first. If it applies, the app replaces itself
@@ -274,7 +274,7 @@ sealed class MainWindow : Window {
             await Tick();
         } catch (Exception ex) { dialog.SetFailure("更新未完成：" + ex.Message + "\n本地扫描已保留，可重试或退出。"); }
     }
-    async System.Threading.Tasks.Task Login() {
+    async Task Login() {
         if (loggingIn || account is null || engine is null) return;
         loggingIn = true;
         login.IsEnabled = false;
@@ -291,7 +291,7 @@ sealed class MainWindow : Window {
             if (!closing.IsCancellationRequested) status.Text = "账户操作未完成：" + ex.Message;
         } finally { loggingIn = false; login.IsEnabled = true; }
     }
-    async System.Threading.Tasks.Task OpenWebsite() {
+    async Task OpenWebsite() {
         try {
             var url = account is null ? "https://www.auction-helper.example" : await account.OpenWebsite();
             Links.Open(url);
@@ -321,7 +321,7 @@ sealed class MainWindow : Window {
             records.Children.Add(row);
         }
     }
-    async System.Threading.Tasks.Task Update(bool manual) {
+    async Task Update(bool manual) {
         if (working) return;
         working = true;
         update.IsEnabled = false;
