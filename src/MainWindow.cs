@@ -58,11 +58,11 @@ sealed class MainWindow : Window {
 
         var top = new DockPanel { Margin = new Thickness(0, 0, 0, 20) };
         var website = Button("打开咕咕交易所网站", async () => await OpenWebsite());
-        DockPanel.SetDock(website, Avalonia.Controls.Dock.Right);
+        DockPanel.SetDock(website, Dock.Right);
         top.Children.Add(website);
 
         login.Margin = new Thickness(0, 0, 12, 0);
-        DockPanel.SetDock(login, Avalonia.Controls.Dock.Right);
+        DockPanel.SetDock(login, Dock.Right);
         top.Children.Add(login);
         ToolTip.SetTip(login, "登录咕咕账户获得更多权益");
         login.Click += async (_, _) => await Login();
@@ -159,7 +159,7 @@ sealed class MainWindow : Window {
     }
     async Task SelectFolder() {
         try {
-            var folderOptions = new Avalonia.Platform.Storage.FolderPickerOpenOptions {
+            var folderOptions = new FolderPickerOpenOptions {
                 Title = "选择 World of Warcraft 或 _forever_ 无限正式服目录",
                 AllowMultiple = false
             };
